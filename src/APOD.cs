@@ -251,6 +251,7 @@ namespace APODWallpaper
                 // Use a reader to pull out the HTML
                 StreamReader reader = new StreamReader(response.GetResponseStream());
                 latestHtml = reader.ReadToEnd();
+                response.Close();
             }
             catch (Exception exp)
             {
@@ -279,6 +280,7 @@ namespace APODWallpaper
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 StreamReader reader = new StreamReader(response.GetResponseStream());
                 trackingHtml = reader.ReadToEnd();
+                response.Close();
             }
             catch (Exception exp)
             {

@@ -82,6 +82,7 @@ namespace APODWallpaper
 #if !(DEBUG)
             img.Save(wallpaper_filename, encoder, encoderParams);
 #endif
+            stream.Close();
             Trace.WriteLine("Start set wallpaper path: " + wallpaper_filename + " style: " + style);
             RegistryKey key = Registry.CurrentUser.OpenSubKey("Control Panel\\Desktop", true);
             key.SetValue(@"Wallpaper", wallpaper_filename);
