@@ -4,9 +4,9 @@
 A small HTTP server on 127.0.0.1 that the program reaches through http_proxy: each request
 comes in proxy form (GET http://HOST/PATH) and is answered with the file ROOT/HOST/PATH, or 404
 when there is none. Every request line is logged, beacon query strings included.
-The first line printed is the port it listens on.
+The first line printed is the free port it listens on.
 
-usage: apod_server.py ROOT [PORT]   (PORT 0 or none: a free port)
+usage: apod_server.py ROOT
 """
 import os
 import sys
@@ -35,6 +35,6 @@ class Handler(BaseHTTPRequestHandler):
 
 if __name__ == "__main__":
     ROOT = os.path.abspath(sys.argv[1])
-    server = ThreadingHTTPServer(("127.0.0.1", int(sys.argv[2]) if len(sys.argv) > 2 else 0), Handler)
+    server = ThreadingHTTPServer(("127.0.0.1", 0), Handler)
     print(server.server_address[1], flush=True)
     server.serve_forever()
