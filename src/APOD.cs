@@ -246,12 +246,12 @@ namespace APODWallpaper
 
                 // Get the NASA url
                 WebRequest request = WebRequest.Create(apodUrl);
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-
-                // Use a reader to pull out the HTML
-                StreamReader reader = new StreamReader(response.GetResponseStream());
-                latestHtml = reader.ReadToEnd();
-                response.Close();
+                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+                {
+                    // Use a reader to pull out the HTML
+                    StreamReader reader = new StreamReader(response.GetResponseStream());
+                    latestHtml = reader.ReadToEnd();
+                }
             }
             catch (Exception exp)
             {
@@ -277,10 +277,11 @@ namespace APODWallpaper
             try
             {
                 WebRequest request = WebRequest.Create(url);
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-                StreamReader reader = new StreamReader(response.GetResponseStream());
-                trackingHtml = reader.ReadToEnd();
-                response.Close();
+                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+                {
+                    StreamReader reader = new StreamReader(response.GetResponseStream());
+                    trackingHtml = reader.ReadToEnd();
+                }
             }
             catch (Exception exp)
             {

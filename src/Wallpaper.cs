@@ -48,17 +48,21 @@ namespace APODWallpaper
             g.InterpolationMode = InterpolationMode.HighQualityBicubic;
             g.SmoothingMode = SmoothingMode.HighQuality;
             g.DrawImage(image, 0, 0, newImage.Width, newImage.Height);
+            g.Dispose();
             return newImage;
         }
 
         public static void Set(Uri uri, Style style)
         {
             var url = uri.ToString();
-            var stream = new WebClient().OpenRead(url);
+            MemoryStream stream;
+            using (var client = new WebClient())
+                stream = new MemoryStream(client.DownloadData(url));
             var img = Image.FromStream(stream);
             if (style == Style.ScaledAndCentered)
             {
-                img = scaleToScreenResolution(img);
+                using (var original = img)
+                    img = scaleToScreenResolution(original);
             }
             var qualityParam = new EncoderParameter(Encoder.Quality, 100L);
             string mimeType;
@@ -82,6 +86,7 @@ namespace APODWallpaper
 #if !(DEBUG)
             img.Save(wallpaper_filename, encoder, encoderParams);
 #endif
+            img.Dispose();
             stream.Close();
             Trace.WriteLine("Start set wallpaper path: " + wallpaper_filename + " style: " + style);
             RegistryKey key = Registry.CurrentUser.OpenSubKey("Control Panel\\Desktop", true);
@@ -110,6 +115,7 @@ namespace APODWallpaper
             Trace.WriteLine("Done set wallpaper path: " + wallpaper_filename +
                             " style: " + key.GetValue(@"WallpaperStyle") +
                             " tile: " + key.GetValue(@"TileWallpaper"));
+            key.Close();
         }
 
         private static ImageCodecInfo getEncoderInfo(String mimeType)
