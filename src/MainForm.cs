@@ -139,7 +139,7 @@ namespace APODWallpaper {
 			// 
 			this.notifyIcon.ContextMenuStrip = this.contextMenuStrip;
 			resources.ApplyResources(this.notifyIcon, "notifyIcon");
-			this.notifyIcon.DoubleClick += new System.EventHandler(this.notifyIcon1_DoubleClick);
+			this.notifyIcon.DoubleClick += new System.EventHandler(this.notifyIcon_DoubleClick);
 			// 
 			// contextMenuStrip
 			// 
@@ -448,7 +448,7 @@ namespace APODWallpaper {
 			this.Load += new System.EventHandler(this.MainForm_Load);
 			this.VisibleChanged += new System.EventHandler(this.MainForm_VisibleChanged);
 			this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.MainForm_FormClosing);
-			this.Resize += new System.EventHandler(this.Form1_Resize);
+			this.Resize += new System.EventHandler(this.MainForm_Resize);
 			this.contextMenuStrip.ResumeLayout(false);
 			((System.ComponentModel.ISupportInitialize)(this.pictureBox3)).EndInit();
 			((System.ComponentModel.ISupportInitialize)(this.pictureBox2)).EndInit();
@@ -826,7 +826,7 @@ namespace APODWallpaper {
 		/// <summary>
 		/// Allows the app to respond to a minimize and go to the tray
 		/// </summary>
-		void Form1_Resize(object sender, EventArgs e) {
+		void MainForm_Resize(object sender, EventArgs e) {
 			// Minimizing saves the view to the registry before hiding, so settings survive even if
 			// the form is never closed.
 			if(FormWindowState.Minimized == WindowState) {
@@ -835,7 +835,7 @@ namespace APODWallpaper {
 			}
 		}
 
-		void notifyIcon1_DoubleClick(object sender, EventArgs e) {
+		void notifyIcon_DoubleClick(object sender, EventArgs e) {
 			Show();
 			this.WindowState = FormWindowState.Normal;
 		}
@@ -930,7 +930,7 @@ namespace APODWallpaper {
 		/// </summary>
 		void viewToModel() {
 			setStartAutomatically();
-			setUseHigResolutionImages();
+			setUseHighResolutionImages();
 			setUpdateTimeOfDay();
 		}
 
@@ -969,7 +969,7 @@ namespace APODWallpaper {
 			}
 		}
 		
-		void setUseHigResolutionImages() {
+		void setUseHighResolutionImages() {
 			UseHighResolutionImages = UseHiResImageCB.Checked;
 		}
 
@@ -1236,12 +1236,12 @@ namespace APODWallpaper {
 		}
 		
 		void browseAPODWallPaperPopular(){
-			string APODWALlPAPERPOPULAR_URL = "http://popular-images.example/popular-apod-images";
-			Process.Start(APODWALlPAPERPOPULAR_URL);
+			string APODWALLPAPERPOPULAR_URL = "http://popular-images.example/popular-apod-images";
+			Process.Start(APODWALLPAPERPOPULAR_URL);
 		}
 
 		void UseHiResImageCB_CheckedChanged(object sender, System.EventArgs e) {
-			setUseHigResolutionImages();
+			setUseHighResolutionImages();
 		}
 	}
 }
