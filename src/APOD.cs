@@ -91,7 +91,7 @@ namespace APODWallpaper
 
             // if the image that we extracted is not empty, and 
             // the image is different than our last known image,
-            // update our leastApodImageUrl to the latest and set our last updated date
+            // update our lastApodImageUrl to the latest and set our last updated date
             if (latestApodImageUrl != null &&
                 !latestApodImageUrl.Equals(lastApodImageUrl))
             {
@@ -133,7 +133,7 @@ namespace APODWallpaper
             string lowResLocationSearchString = "<IMG\\s*SRC=\"(\\S*)\"";
 
             // Since we want to use the hi-resolution image if one is available
-            // the "hi-res" search will setLatestApodImageUrl if one is found in the
+            // the "hi-res" search will set latestApodImageUrl if one is found in the
             // image folder
             string hiResLocationSearchString = "<a\\s*href=\"image/(\\S*)\">\\s*<IMG\\s*SRC=\"\\S*\"";
 
@@ -160,7 +160,7 @@ namespace APODWallpaper
             }
 
             // If we didn't get one of the hi-res image, find at the low res location.
-            // Note, do this when the YES_USE_HIRES setting is set as well, in case the 
+            // Note, do this when useHiResImages is set as well, in case the 
             // image is a recent one and is not posted in both the image and the root location
             if (latestApodImageUrl == null)
             {
@@ -192,18 +192,18 @@ namespace APODWallpaper
             string explanation = "Not Available";
 
             // search for the explanation
-            string lowResLocationSearchString = "<b> Explanation: </b>(.*)<p> <center>";
+            string explanationSearchString = "<b> Explanation: </b>(.*)<p> <center>";
             // With Singleline and a greedy (.*), the capture runs to the last "<p> <center>" in
             // the page, across line breaks. The single spaces in the pattern must match the page
             // exactly.
-            Regex regLowResSearch = new Regex(lowResLocationSearchString,
+            Regex regExplanationSearch = new Regex(explanationSearchString,
                                         RegexOptions.IgnoreCase |
                                         RegexOptions.Singleline);
 
-            Match matchLowRes = regLowResSearch.Match(html);
-            if (matchLowRes.Success && matchLowRes.Groups.Count > 1)
+            Match matchExplanation = regExplanationSearch.Match(html);
+            if (matchExplanation.Success && matchExplanation.Groups.Count > 1)
             {
-                explanation = matchLowRes.Groups[1].Value;
+                explanation = matchExplanation.Groups[1].Value;
             }
 
             // search for the title
@@ -256,7 +256,7 @@ namespace APODWallpaper
             catch (Exception exp)
             {
 
-                Trace.WriteLine("Exception when trying to get html from http://apod.nasa.gov/apod/astropix.html " + exp);
+                Trace.WriteLine("Exception when trying to get html from " + apodUrl + " " + exp);
                 // Callers of updateImage receive this exception; nothing is cached on failure.
                 throw exp;
             }

@@ -1012,7 +1012,7 @@ namespace APODWallpaper {
 			browseAPOD();
 		}
 		void browseAPOD(){
-			Process.Start("http://apod.nasa.gov/apod/");
+			Process.Start(APOD.apodBaseUrl);
 		}
 
 		void UpdateTimeOfDayTextBox_Leave(object sender, System.EventArgs e) {
