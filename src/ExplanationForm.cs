@@ -1,5 +1,4 @@
 namespace APODWallpaper {
-	using System;
 	using System.Windows.Forms;
 	
 	/// <summary>

@@ -544,9 +544,7 @@ namespace APODWallpaper {
 		//-------------------------------------------------------------
 
 		private RegistryKey createApodRegKey() {
-			RegistryKey subkey = null;
-			subkey = Registry.CurrentUser.CreateSubKey(APPLICATION_REG_KEY);
-			return subkey;
+			return Registry.CurrentUser.CreateSubKey(APPLICATION_REG_KEY);
 		}
 
 		private string getApodRegValue(string valueKey, string defaultValue) {
@@ -567,8 +565,7 @@ namespace APODWallpaper {
 		}
 		
 		private void setApodRegValue(string valueKey, string value) {
-			RegistryKey subkey = null;
-			subkey = Registry.CurrentUser.OpenSubKey(APPLICATION_REG_KEY, true);
+			RegistryKey subkey = Registry.CurrentUser.OpenSubKey(APPLICATION_REG_KEY, true);
 			try {
 				if(subkey == null) {
 					subkey = createApodRegKey();
@@ -769,8 +766,7 @@ namespace APODWallpaper {
 		/// </summary>
 		public bool UseHighResolutionImages {
 			get { 
-				bool val = getApodRegBool("UseHighResolutionImages", true);
-				return val;
+				return getApodRegBool("UseHighResolutionImages", true);
 			}
 			set { setApodRegValue("UseHighResolutionImages", value.ToString()); }
 		}
@@ -975,8 +971,7 @@ namespace APODWallpaper {
 
 
 		void setUpdateTimeOfDay() {
-			string text = UpdateTimeOfDayTextBox.Text;
-			AutoUpdateTimeOfDay = parseUpdateTimeOfDay(text);
+			AutoUpdateTimeOfDay = parseUpdateTimeOfDay(UpdateTimeOfDayTextBox.Text);
 		}
 		
 		TimeSpan parseUpdateTimeOfDay(string s) {
@@ -1196,14 +1191,12 @@ namespace APODWallpaper {
 		/// <param name="uriString">full uri for the image</param>
 		/// <returns>true only if it's a .jpg, .gif, .png or .bmp</returns>
 		bool isImageUri(string uriString) {
-			bool isimg = false;
 			if(uriString == null) {
 				return false;
 			}
 			// The match is case-sensitive and exact, so ".JPG" or ".jpeg" endings are rejected and
 			// the wallpaper is left as it was.
-			isimg = uriString.EndsWith(".jpg") || uriString.EndsWith(".png") || uriString.EndsWith(".gif")  || uriString.EndsWith(".bmp");
-			return isimg;
+			return uriString.EndsWith(".jpg") || uriString.EndsWith(".png") || uriString.EndsWith(".gif")  || uriString.EndsWith(".bmp");
 		}
 
 		void MainForm_Load(object sender, EventArgs e) {

@@ -34,8 +34,8 @@ namespace APODWallpaper
         {
             var screenWidth = Screen.PrimaryScreen.WorkingArea.Width;
             var screenHeight = Screen.PrimaryScreen.WorkingArea.Height;
-            double ratioX = (double)screenWidth / (double)image.Width;
-            double ratioY = (double)screenHeight / (double)image.Height;
+            double ratioX = (double)screenWidth / image.Width;
+            double ratioY = (double)screenHeight / image.Height;
             double ratio = ratioX;
             if (ratioY < ratio)
                 ratio = ratioY;
@@ -93,18 +93,18 @@ namespace APODWallpaper
             key.SetValue(@"Wallpaper", wallpaper_filename);
             if (style == Style.Stretched)
             {
-                key.SetValue(@"WallpaperStyle", ((int)2).ToString());
-                key.SetValue(@"TileWallpaper", ((int)0).ToString());
+                key.SetValue(@"WallpaperStyle", "2");
+                key.SetValue(@"TileWallpaper", "0");
             }
             if (style == Style.Centered || style == Style.ScaledAndCentered)
             {
-                key.SetValue(@"WallpaperStyle", ((int)1).ToString());
-                key.SetValue(@"TileWallpaper", ((int)0).ToString());
+                key.SetValue(@"WallpaperStyle", "1");
+                key.SetValue(@"TileWallpaper", "0");
             }
             if (style == Style.Tiled)
             {
-                key.SetValue(@"WallpaperStyle", ((int)1).ToString());
-                key.SetValue(@"TileWallpaper", ((int)1).ToString());
+                key.SetValue(@"WallpaperStyle", "1");
+                key.SetValue(@"TileWallpaper", "1");
             }
 #if !(DEBUG)            
             SystemParametersInfo(SPI_SETDESKWALLPAPER,
